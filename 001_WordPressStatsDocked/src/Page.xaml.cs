@@ -188,27 +188,27 @@ namespace WordPressStatsDocked
 
         private void btnBlogDashboard_MouseLeftButtonClick(object sender, MouseButtonEventArgs e)
         {
-            HtmlPage.Window.Navigate(new Uri(SilverlightGadget.Settings["BlogUri"] + _dashboard), "__blank");
+            HtmlPage.Window.Navigate(new UriBuilder(SilverlightGadget.Settings["BlogUri"] + _dashboard).Uri, "__blank");
         }
 
         private void btnNewPost_MouseLeftButtonClick(object sender, MouseButtonEventArgs e)
         {
-            HtmlPage.Window.Navigate(new Uri(SilverlightGadget.Settings["BlogUri"] + _newPostUrl), "__blank");
+            HtmlPage.Window.Navigate(new UriBuilder(SilverlightGadget.Settings["BlogUri"] + _newPostUrl).Uri, "__blank");
         }
 
         private void btnBlogStatistics_MouseLeftButtonClick(object sender, MouseButtonEventArgs e)
         {
-            HtmlPage.Window.Navigate(new Uri(SilverlightGadget.Settings["BlogUri"] + _statsUrl), "__blank");
+            HtmlPage.Window.Navigate(new UriBuilder(SilverlightGadget.Settings["BlogUri"] + _statsUrl).Uri, "__blank");
         }
 
         private void btnManageComments_MouseLeftButtonClick(object sender, MouseButtonEventArgs e)
         {
-            HtmlPage.Window.Navigate(new Uri(SilverlightGadget.Settings["BlogUri"] + _manageComments), "__blank");
+            HtmlPage.Window.Navigate(new UriBuilder(SilverlightGadget.Settings["BlogUri"] + _manageComments).Uri, "__blank");
         }
 
         private void btnReadBlog_MouseLeftButtonClick(object sender, MouseButtonEventArgs e)
         {
-            HtmlPage.Window.Navigate(new Uri(SilverlightGadget.Settings["BlogUri"]), "__blank");
+            HtmlPage.Window.Navigate(new UriBuilder(SilverlightGadget.Settings["BlogUri"]).Uri, "__blank");
         }
         
         private void _timerUpdateStats_Tick(object sender, EventArgs e)
@@ -408,12 +408,13 @@ namespace WordPressStatsDocked
                 if (this.ReloadAllData)
                 {
                     _chart.Series.Add(series);
+
+                    // These handlers highlight a point on hover and restore its base colour when
+                    // the mouse leaves; they are subscribed once, on the new series.
+                    _chart.Series[0].MouseEnter += new EventHandler<MouseEventArgs>(ChartSeries_MouseEnter);
+                    _chart.Series[0].MouseLeave += new EventHandler<MouseEventArgs>(ChartSeries_MouseLeave);
                 }
 
-                // These handlers highlight a point on hover and restore its base colour when the
-                // mouse leaves.
-                _chart.Series[0].MouseEnter += new EventHandler<MouseEventArgs>(ChartSeries_MouseEnter);
-                _chart.Series[0].MouseLeave += new EventHandler<MouseEventArgs>(ChartSeries_MouseLeave);
                 lblLastUpdated.Content = "Last updated at " + DateTime.Now.ToLongTimeString();
                 _lastUpdate = DateTime.Now;
                 _noInternetConnectionErrorCount = 0;

@@ -150,8 +150,9 @@ namespace WordPressStatsSettings
                 return;
             }
 
-            // navigate to the user profile admin panel to get the api key
-            linkBtnAPIKey.NavigateUri = new Uri(txtBlogUri.Text + "/wp-admin/users.php?page=grofiles-user-settings");
+            // navigate to the user profile admin panel to get the api key; UriBuilder assumes
+            // http:// where the blog uri has no scheme
+            linkBtnAPIKey.NavigateUri = new UriBuilder(txtBlogUri.Text + "/wp-admin/users.php?page=grofiles-user-settings").Uri;
         }
     }
 }

@@ -40,14 +40,18 @@ namespace ZipUp
             // to it.
             using (Package package = Package.Open(destination, FileMode.Create))
             {
-                AddFolderToPack(sourceFolder, string.Empty, package);
+                AddFolderToPack(sourceFolder, string.Empty, package, Path.GetFullPath(destination));
             }
         }
 
-        static void AddFolderToPack(DirectoryInfo sourceFolder, string relativePackPath, Package pack)
+        static void AddFolderToPack(DirectoryInfo sourceFolder, string relativePackPath, Package pack, string destination)
         {
             foreach (var item in sourceFolder.GetFiles())
             {
+                // The archive being written may lie inside the folder; it is not packed into itself.
+                if (item.FullName == destination)
+                    continue;
+
                 // Part names are built from relative folder names joined with "/", so "sub/a.txt"
                 // becomes part "/sub/a.txt"; names not valid in a part URI throw here.
                 Uri partUriDocument = PackUriHelper.CreatePartUri(new Uri(string.Format("{0}{1}", relativePackPath, item.Name), UriKind.Relative));
@@ -55,8 +59,9 @@ namespace ZipUp
                 // FileShare.Read still lets other readers open the file while it is copied, but
                 // fails if another process holds it for writing.
                 using (FileStream fileStream = new FileStream(item.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (Stream partStream = packagePartDocument.GetStream())
                 {
-                    CopyStream(fileStream, packagePartDocument.GetStream());
+                    CopyStream(fileStream, partStream);
                 }
             }
 
@@ -64,7 +69,7 @@ namespace ZipUp
             // name.
             foreach (var item in sourceFolder.GetDirectories())
             {
-                AddFolderToPack(item, string.Format("{0}{1}/", relativePackPath, item.Name), pack);
+                AddFolderToPack(item, string.Format("{0}{1}/", relativePackPath, item.Name), pack, destination);
             }
         }
 

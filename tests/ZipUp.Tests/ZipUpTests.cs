@@ -52,6 +52,22 @@ namespace ZipUp.Tests
         }
 
         [Fact]
+        public void ArchiveInsideTheFolderIsNotPackedIntoItself()
+        {
+            string work = NewFolder();
+            File.WriteAllText(Path.Combine(work, "a.txt"), "top file");
+
+            var result = Run(work, "out.gadget", ".");
+
+            Assert.Equal(0, result.ExitCode);
+            using (Package package = Package.Open(Path.Combine(work, "out.gadget"), FileMode.Open, FileAccess.Read))
+            {
+                Assert.True(package.PartExists(new Uri("/a.txt", UriKind.Relative)));
+                Assert.False(package.PartExists(new Uri("/out.gadget", UriKind.Relative)));
+            }
+        }
+
+        [Fact]
         public void MissingFolderEndsWithExitCodeOne()
         {
             var result = Run(NewFolder(), "out.gadget", "no-such-folder");
