@@ -1,5 +1,5 @@
 // Stand-in for the SL4PopupMenu library, which no registry serves: a small popup menu written
-// from what 001 calls.
+// from what WordPressStatsDocked calls.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -39,7 +39,8 @@ namespace SL4PopupMenu
         }
 
         // Shows the items with their top left corner at offset from the element's. The bool and
-        // the int are taken in the form in which 001 calls Open; this stand-in has no use for them.
+        // the int are taken in the form in which WordPressStatsDocked calls Open; this stand-in
+        // has no use for them.
         public void Open(Point offset, bool flag, int value, FrameworkElement element, MouseButtonEventArgs e)
         {
             Point at = element.TransformToVisual(null).Transform(offset);

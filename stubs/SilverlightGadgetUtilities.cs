@@ -1,6 +1,6 @@
 // Stand-in for the SilverlightGadgetUtilities library, which no registry serves: a small bridge
 // from the Silverlight parts to the Sidebar host's script object System.Gadget, written from
-// what 001 and 002 call.
+// what WordPressStatsDocked and WordPressStatsSettings call.
 using System;
 using System.Globalization;
 using System.Windows.Browser;

@@ -1,8 +1,8 @@
 // Stand-in for the Visifire chart library, which no registry serves. A chart renderer is not
-// rebuilt here: this is a plain chart, written from what 001 sets and reads, that lets 001 run.
-// It draws the titles and the first series' points, a bar a point for Column and a dot a point
-// for Line, scaled to their YValue and filled with their Color, with their ToolTipText as a
-// plain tooltip.
+// rebuilt here: this is a plain chart, written from what WordPressStatsDocked sets and reads,
+// that lets it run. It draws the titles and the first series' points, a bar a point for Column
+// and a dot a point for Line, scaled to their YValue and filled with their Color, with their
+// ToolTipText as a plain tooltip.
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;
