@@ -13,18 +13,18 @@ namespace ZipUp
                 // args[0] is the archive to write and args[1] the folder; fewer than two arguments
                 // throws IndexOutOfRangeException, which the catch below reports with exit code 1.
                 string destinationPath = args[0];
-                string folderToZipOrListFilePath = args[1];
+                string folderPath = args[1];
 
                 if (!Path.IsPathRooted(destinationPath))
                     destinationPath = Path.Combine(Environment.CurrentDirectory, destinationPath);
 
-                if (!Path.IsPathRooted(folderToZipOrListFilePath))
-                    folderToZipOrListFilePath = Path.Combine(Environment.CurrentDirectory, folderToZipOrListFilePath);
+                if (!Path.IsPathRooted(folderPath))
+                    folderPath = Path.Combine(Environment.CurrentDirectory, folderPath);
 
-                if (Directory.Exists(folderToZipOrListFilePath))
-                    ZipWithFolder(destinationPath, folderToZipOrListFilePath);
+                if (Directory.Exists(folderPath))
+                    ZipWithFolder(destinationPath, folderPath);
                 else
-                    throw new DirectoryNotFoundException(folderToZipOrListFilePath);
+                    throw new DirectoryNotFoundException(folderPath);
             }
             catch (Exception ex)
             {
