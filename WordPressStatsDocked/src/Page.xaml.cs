@@ -342,9 +342,9 @@ namespace WordPressStatsDocked
                     {
                         // The month field gets "-01" appended so it parses as the first day of
                         // that month.
-                        DateTime temp = DateTime.Parse(recordItems[0] + "-01");
-                        axisLabel = temp.ToString("MMM \"'\"yy");
-                        tooltip = temp.ToString("MMMM yyyy");
+                        DateTime month = DateTime.Parse(recordItems[0] + "-01");
+                        axisLabel = month.ToString("MMM \"'\"yy");
+                        tooltip = month.ToString("MMMM yyyy");
                     }
                     else
                     {
@@ -378,9 +378,9 @@ namespace WordPressStatsDocked
                             
                             // Every column after the count is listed under "Published", one per
                             // line, and the trailing separator is trimmed.
-                            for (int j = 2; j < recordItems.Length;)
+                            for (int j = 2; j < recordItems.Length; j++)
                             {
-                                postContent.Append(recordItems[j++] + "\r");
+                                postContent.Append(recordItems[j] + "\r");
                             }
 
                             toolTipText = toolTipText + (postContent.Length <= 0 ? string.Empty : "\rPublished:\r" + postContent.ToString().TrimEnd('\r'));
@@ -509,8 +509,7 @@ namespace WordPressStatsDocked
         {
             if (SilverlightGadget.Docked)
             {
-                Size size = e.NewSize;
-                SilverlightGadget.SetGadgetSize(size.Width, e.NewSize.Height);
+                SilverlightGadget.SetGadgetSize(e.NewSize.Width, e.NewSize.Height);
             }
         }
 

@@ -73,8 +73,7 @@ namespace WordPressStatsSettings
         {
             // Informs the gadget that the settings ui size has changed
 
-            System.Windows.Size s = e.NewSize;
-            SilverlightGadget.SetPageSize(s.Width, e.NewSize.Height);
+            SilverlightGadget.SetPageSize(e.NewSize.Width, e.NewSize.Height);
         }
 
         void evHelper_SettingsClosing(object sender, SettingsClosingEventArgs e)
